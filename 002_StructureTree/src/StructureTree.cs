@@ -100,9 +100,9 @@ namespace StructureTree
 				i = 0;
 				for(n=0;n<=nodeList.Count-1;n++)
 				{
-					if(inXmlNode.ChildNodes[i].NodeType==XmlNodeType.Element)
+					if(nodeList[n].NodeType==XmlNodeType.Element)
 					{
-						xNode = inXmlNode.ChildNodes[i];
+						xNode = nodeList[n];
 						if(xNode.Name=="FM_COMMAND_REPEAT")
 						{
 							//------add child nodes------
@@ -137,7 +137,7 @@ namespace StructureTree
 						{
 							//-----add child nodes-----
 							inTreeNode.Nodes.Add(new TreeNode(xNode.Name));//get element value
-							tNode = inTreeNode.Nodes[i];// get current node
+							tNode = inTreeNode.Nodes[inTreeNode.Nodes.Count - 1];// get current node
 							tNode.Name = inTreeNode.Name + "\\" + xNode.Name;
 							AddNode(xNode, tNode, bOffset);
 
@@ -167,6 +167,7 @@ namespace StructureTree
 				//don'	t have child nodes
 				SetNodeItem(inXmlNode,inTreeNode,offset);
 			}
+			SetToolTip(inTreeNode);
 			
 		}
 
@@ -398,6 +399,7 @@ namespace StructureTree
 			this.treeView.Location = new System.Drawing.Point(0, 0);
 			this.treeView.Name = "treeView";
 			this.treeView.SelectedImageIndex = 0;
+			this.treeView.ShowNodeToolTips = true;
 			this.treeView.Size = new System.Drawing.Size(314, 558);
 			this.treeView.TabIndex = 0;
 			this.treeView.AfterSelect += new System.Windows.Forms.TreeViewEventHandler(this.treeView_AfterSelect);
@@ -420,6 +422,21 @@ namespace StructureTree
 			this.ResumeLayout(false);
 		}
         #endregion
+	}
+	#endregion
+
+	#region ITreeEventHandler
+	public interface ITreeEventHandler
+	{
+		/// <summary>
+		/// Raised with the field of the tree node that was selected.
+		/// </summary>
+		void SelectItem(FormatNode formatNode);
+
+		/// <summary>
+		/// Returns the bytes of the data at offset, for '#' (value) references.
+		/// </summary>
+		byte[] GetValue(int offset, int size);
 	}
 	#endregion
 
