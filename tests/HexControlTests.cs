@@ -79,6 +79,24 @@ namespace Tests
 			_hex.Press(Keys.C);
 			Assert.Equal(0xA7, _hex.GetByte(21));
 			Assert.Equal(0xC6, _hex.GetByte(22));
+			_hex.Press(Keys.NumPad3);
+			Assert.Equal(0xC3, _hex.GetByte(22));
+		}
+
+		[Fact]
+		public void ClickRightOfOrBelowTheBytesKeepsTheCaretInTheData()
+		{
+			_hex.SetStream(_data, 32);
+			Point p = HexDigit(1, 17);
+			_hex.ClickAt(MouseButtons.Left, p.X, p.Y);
+			_hex.Press(Keys.A);
+			Assert.Equal(0xAF, _hex.GetByte(31));
+			p = HexDigit(3, 2);
+			_hex.ClickAt(MouseButtons.Left, p.X, p.Y);
+			_hex.Press(Keys.B);
+			_hex.Refresh();
+			Assert.Null(_thrown);
+			Assert.Equal(0xAF, _hex.GetByte(31));
 		}
 
 		[Fact]

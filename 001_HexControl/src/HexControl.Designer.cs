@@ -225,7 +225,7 @@ namespace HexControl
 		public void SelectRegion(string path,string name,string comment,
 			int offset,int size)
 		{
-			Debug.Assert((offset + size) < _length);
+			Debug.Assert((offset + size) <= _length);
 			Debug.Assert((offset >= 0));
 
 			_selected_offset = offset;
@@ -491,6 +491,8 @@ namespace HexControl
 					gpath.Widen(_pen_selected);
 					g.FillPath(_bg_brush_selected_outline,gpath);
 					g.FillRegion(_bg_brush_selected,region);
+					gpath.Dispose();
+					region.Dispose();
 
 					for(int j = 0;j<rect_list.Count;j++){
 						g.DrawString(((StringBuilder)rect_list[j]).ToString(),_font,_fore_brush_selected,
@@ -507,7 +509,7 @@ namespace HexControl
 			float		left_pos = _width_hex + _width_address;
 
 			g.FillRectangle(_bg_brush_ascii,left_pos+_section_indent,_offset_top,
-				_width_hex - (_section_indent*2f),
+				_width_ascii - (_section_indent*2f),
 				_control_height);
 
 			int		byte_pos = _offset;
@@ -618,14 +620,14 @@ namespace HexControl
 
 				SizeF		size = g.MeasureString(s.ToString(),_font);
 				x2 = size.Width +_offset_left+_width_address;
-				byte_offset+=num;
+				byte_offset+=num-1;
 			
 			// second and half. 
 			//  hit list:
 			//		for detect detail as each byte of hex text.
 			
 			}else{
-				int num = (Math.Min(target_offset +_size_per_line,_length) - target_offset );
+				int num = Math.Max(Math.Min(target_offset +_size_per_line,_length) - target_offset,0);
 				StringBuilder s = new StringBuilder();
 				int num2 = num*2;
 				float[] prefix = new float[num2];
@@ -683,6 +685,7 @@ namespace HexControl
 				_selected_length = 0;
 				_selected_offset = 0;
 			}
+			g.Dispose();
 		}
 
 		private void vScrollBar_Scroll(object sender, System.Windows.Forms.ScrollEventArgs e)
@@ -746,11 +749,11 @@ namespace HexControl
 
 		private void HexControl_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
-			if( 
+			if( Math.Max(_caret_offset,0) < _length && (
 				(e.KeyValue >= 'A' && e.KeyValue <= 'F')||
-				(e.KeyValue >= 'a' && e.KeyValue <= 'f')||
+				(e.KeyCode >= Keys.NumPad0 && e.KeyCode <= Keys.NumPad9)||
 				(e.KeyValue >= '0' && e.KeyValue <= '9')
-				){
+				)){
 
 				if(_b_key_down_first_time){
 					if(_caret_offset == -1) _caret_offset = 0;
@@ -762,8 +765,8 @@ namespace HexControl
 				int caret_value = 0;
 				if(e.KeyValue >= '0' && e.KeyValue <= '9'){
 					caret_value = e.KeyValue - '0';
-				}else if(e.KeyValue >= 'a' && e.KeyValue <= 'f'){
-					caret_value = e.KeyValue - 'a' + 10;
+				}else if(e.KeyCode >= Keys.NumPad0 && e.KeyCode <= Keys.NumPad9){
+					caret_value = e.KeyCode - Keys.NumPad0;
 				}else if(e.KeyValue >= 'A' && e.KeyValue <= 'F'){
 					caret_value = e.KeyValue - 'A' + 10;
 				}
