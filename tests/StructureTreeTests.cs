@@ -12,9 +12,9 @@ namespace Tests
 		const string Format =
 			"<file>" +
 			"<header comment=\"fixed part\"><magic size=\"2\"/><count size=\"1\"/><len size=\"2\"/></header>" +
-			"<FM_COMMAND_REPEAT count=\"#file\\header\\count\"><entry size=\"#file\\header\\len*2\"/></FM_COMMAND_REPEAT>" +
+			"<FM_COMMAND_REPEAT count=\"#file\\header\\count\"><!-- template --><entry size=\"#file\\header\\len*2\"/></FM_COMMAND_REPEAT>" +
 			"<!-- the end -->" +
-			"<tail name=\"trailer\" comment=\"end mark\" size=\"!file\\header\\len+@file\\header\\count\"/>" +
+			"<tail name=\"trailer\" comment=\"end mark\" size=\"@file\\entry(1)-!file\\header-!file\\header\\len\"/>" +
 			"<extra offset=\"32\"><block size=\"4\"/></extra>" +
 			"</file>";
 		// magic "BD", count 2, len 3 as little-endian 03 00.
@@ -97,7 +97,7 @@ namespace Tests
 				"file\\entry(0) entry(0) 5 6 ",
 				"file\\entry(1) entry(1) 11 6 ",
 				"file\\tail trailer 17 4 end mark",
-				"file\\extra extra 32 15 ",
+				"file\\extra extra 32 4 ",
 				"file\\extra\\block block 32 4 ",
 			}, fields);
 			Assert.Equal("full name: file\\header\nsize: 5\noffset: 0\ncomment: fixed part", root.Nodes[0].ToolTipText);
@@ -107,6 +107,8 @@ namespace Tests
 		public void SelectItemByOffsetSelectsTheLeafThatHoldsIt()
 		{
 			Load();
+			_tree.SelectItemByOffset(22);
+			Assert.Null(_selected);
 			_tree.SelectItemByOffset(34);
 			Assert.Equal("file\\extra\\block", _selected.Path);
 			Assert.Same(_selected, View.SelectedNode.Tag);

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml;
 
@@ -116,16 +118,16 @@ namespace StructureTree
 							bOffset = ((FormatNode)inTreeNode.Nodes[cNodesCount - 1].Tag).Offset
 								+ ((FormatNode)inTreeNode.Nodes[cNodesCount - 1].Tag).Size;
 								
-							// Only the first child of the repeat element is used as the template,
+							// Only the first child element of the repeat element is used as the template,
 							// copied rCount times with "(n)" appended to its name; a count of 0 or
 							// less adds nothing.
 							for (int ii=0; ii<rCount; ++ii)
 							{
 								inTreeNode.Nodes.Add(new TreeNode(
-									xNode.ChildNodes[0].Name + "(" + ii + ")"));
+									xNode.SelectSingleNode("*").Name + "(" + ii + ")"));
 								tNode = inTreeNode.Nodes[cNodesCount + ii];
-								tNode.Name = inTreeNode.Name + "\\" + xNode.ChildNodes[0].Name + "(" + ii + ")";
-								AddNode(xNode.ChildNodes[0], tNode, bOffset);
+								tNode.Name = inTreeNode.Name + "\\" + xNode.SelectSingleNode("*").Name + "(" + ii + ")";
+								AddNode(xNode.SelectSingleNode("*"), tNode, bOffset);
 								// Image 2 marks a leaf field, image 0 a group.
 								tNode.ImageIndex = (tNode.Nodes.Count == 0) ? 2 : 0;
 								tNode.SelectedImageIndex = tNode.ImageIndex;
@@ -145,7 +147,7 @@ namespace StructureTree
 							tNode.SelectedImageIndex = tNode.ImageIndex;
 
 							mSize += ((FormatNode)tNode.Tag).Size;	//the sum size of the child nodes
-							bOffset += ((FormatNode)tNode.Tag).Size;//setup the child item pos
+							bOffset = ((FormatNode)tNode.Tag).Offset + ((FormatNode)tNode.Tag).Size;//setup the child item pos
 						}
 						i++;
 					}
@@ -155,11 +157,11 @@ namespace StructureTree
 				SetNodeItem(inXmlNode,inTreeNode,offset);
 	
 	
-				// Without a size attribute the size runs from the offset the parent passed in to
-				// the end of the last child, e.g. given 16 with children ending at 24 gives 8.
+				// Without a size attribute the size runs from the node's offset to the end of the
+				// last child, e.g. 16 with children ending at 24 gives 8.
 				if(inXmlNode.Attributes["size"]==null)//if have no size attribute, will calculate the parents size
 				{
-					((FormatNode)inTreeNode.Tag).Size = bOffset - pOffset;				
+					((FormatNode)inTreeNode.Tag).Size = bOffset - offset;				
 				}
 			}
 			else
@@ -177,12 +179,11 @@ namespace StructureTree
 		{
 			int val = 0;
 			string exp = str;
-			// Operators, parentheses and spaces only split the text into operands; the original
-			// text with each operand replaced by its number goes to DynCalc, e.g. "@h\len+!h\len"
-			// becomes "4+2" and gives 6.
-			string[] parts = str.Replace('(', ' ').Replace(')', ' ').Replace('+',' ').Replace('-',' ').Replace('*',' ').Replace('/',' ').Replace('%',' ')
-				.Split(new char[]{' '}, StringSplitOptions.RemoveEmptyEntries);
-			foreach (string s in parts)
+			// Operators, parentheses and spaces only split the text into operands, except a
+			// repeated item's "(n)"; the original text with each operand replaced by its number,
+			// longest first, goes to DynCalc, e.g. "@h\len+!h\len" becomes "4+2" and gives 6.
+			string[] parts = Regex.Matches(str, @"[^\s()+\-*/%]+(\(\d+\)[^\s()+\-*/%]*)*").Cast<Match>().Select(m => m.Value).ToArray();
+			foreach (string s in parts.OrderByDescending(p => p.Length))
 			{
 				int vp = -1;
 				switch (s[0])
@@ -347,8 +348,7 @@ namespace StructureTree
 		{
 			Debug.Assert(inTreeNode != null);
 			FormatNode fn = (FormatNode)inTreeNode.Tag;
-			// Children are visited in layout order, so the first one whose end is past the offset
-			// is the one that holds it.
+			// A leaf holds the offset when it lies between its start and its end.
 			if (offset < fn.Size + fn.Offset)
 			{
 				int cc = inTreeNode.GetNodeCount(false);
@@ -364,7 +364,7 @@ namespace StructureTree
 				}
 				else
 				{
-					if (offset > fn.Size + fn.Offset)
+					if (offset < fn.Offset)
 					{
 						return null;
 					}
