@@ -84,7 +84,6 @@ namespace StructureTree
 			System.Xml.XmlNodeList nodeList;
 			int i;
 			int n;
-			int pOffset = offset;
 
 			if(inXmlNode.Attributes["offset"]!=null)
 			{
@@ -121,13 +120,14 @@ namespace StructureTree
 							// Only the first child element of the repeat element is used as the template,
 							// copied rCount times with "(n)" appended to its name; a count of 0 or
 							// less adds nothing.
+							XmlNode template = xNode.SelectSingleNode("*");
 							for (int ii=0; ii<rCount; ++ii)
 							{
 								inTreeNode.Nodes.Add(new TreeNode(
-									xNode.SelectSingleNode("*").Name + "(" + ii + ")"));
+									template.Name + "(" + ii + ")"));
 								tNode = inTreeNode.Nodes[cNodesCount + ii];
-								tNode.Name = inTreeNode.Name + "\\" + xNode.SelectSingleNode("*").Name + "(" + ii + ")";
-								AddNode(xNode.SelectSingleNode("*"), tNode, bOffset);
+								tNode.Name = inTreeNode.Name + "\\" + template.Name + "(" + ii + ")";
+								AddNode(template, tNode, bOffset);
 								// Image 2 marks a leaf field, image 0 a group.
 								tNode.ImageIndex = (tNode.Nodes.Count == 0) ? 2 : 0;
 								tNode.SelectedImageIndex = tNode.ImageIndex;
