@@ -60,7 +60,7 @@ namespace HexControl
 		private int			_start_address;
 
 		private int			_caret_offset;
-		private bool		_is_caret_low_bit;
+		private bool		_is_caret_low_nibble;
 		private int			_caret_x;
 		private int			_caret_y;
 
@@ -75,8 +75,6 @@ namespace HexControl
 		private ToolTip toolTip;
 		private System.ComponentModel.IContainer components = null;
 
-		int					_current_mouse_x;
-		int					_current_mouse_y;
 		#endregion
 
 		#region System Auto Generated
@@ -149,7 +147,7 @@ namespace HexControl
 			_num_of_line		= 0;				
 			_offset				= 0;
 			_caret_offset		= -1;
-			_is_caret_low_bit	= false;
+			_is_caret_low_nibble	= false;
 			_caret_x			= 0;
 			_caret_y			= 0;
 			_b_key_down_first_time	= true;
@@ -258,8 +256,8 @@ namespace HexControl
 		//------------------------------------------------------
 		#region private method
 		//------------------------------------------------------
-		char BINTOCHAR(byte x){
-			if(x>=(byte)'0' && x<=(byte)'z') return (char)x;
+		char BinToChar(byte x){
+			if(x>='0' && x<='z') return (char)x;
 			return '.';
 		}
 
@@ -288,7 +286,7 @@ namespace HexControl
   			DrawASCII(e.Graphics);
   			DrawSelection(e.Graphics,_selected_offset,_selected_length);			
 			
-			SetCaretPosFromOffset(_caret_offset,_is_caret_low_bit,e.Graphics);
+			SetCaretPosFromOffset(_caret_offset,_is_caret_low_nibble,e.Graphics);
 			Native.ShowCaret(this.Handle);
 		}
 		
@@ -305,7 +303,6 @@ namespace HexControl
 			s.Append("00");
 			size = g.MeasureString(s.ToString(),_font);
 			_width_hex = size.Width;
-			s = null;
 
 			s = new StringBuilder();
 			for(int i = 0;i<_size_per_line;i++){
@@ -313,7 +310,6 @@ namespace HexControl
 			}
 			size = g.MeasureString(s.ToString(),_font);
 			_width_ascii = size.Width;
-			s = null;
 		}		
 
 
@@ -334,7 +330,6 @@ namespace HexControl
 				g.DrawString(str,_font,_fore_brush_address,new PointF(_offset_left,_offset_top+i*_line_height));
 
 				address+=_size_per_line;
-				str = null;
 			}
 			
 			g.DrawString("Address",_font,_fore_brush_address,new PointF(_offset_left+_width_address/8,_offset_top-_line_height));
@@ -362,25 +357,22 @@ namespace HexControl
 			for(int	i = 0;i<num;i++){
 				StringBuilder s = new StringBuilder();
 				for(int j = 0;j<_size_per_line-1;j++){
-					s.Append(((byte)_stream[byte_pos+j]).ToString("X2")+" ");
+					s.Append(_stream[byte_pos+j].ToString("X2")+" ");
 				}
-				s.Append(((byte)_stream[byte_pos+_size_per_line-1]).ToString("X2"));
-				SizeF		size = g.MeasureString(s.ToString(),_font);
+				s.Append(_stream[byte_pos+_size_per_line-1].ToString("X2"));
 				g.DrawString(s.ToString(),_font,_fore_brush_hex,new PointF(left_pos,_offset_top+i*_line_height));
 
 				byte_pos+=_size_per_line;
-				s = null;
 			}
 
 			StringBuilder		r = new StringBuilder();
 			length %= _size_per_line;			
 			for(int i = 0;i<length;i++){
-				r.Append(((byte)_stream[byte_pos+i]).ToString("X2")+" ");
+				r.Append(_stream[byte_pos+i].ToString("X2")+" ");
 			}
 			if(length != 0){
 				g.DrawString(r.ToString(),_font,_fore_brush_hex,new PointF(left_pos,_offset_top+num*_line_height));
 			}
-			r = null;
 
 			g.DrawString("00 01 02 03 04 05 06 07 08 09 0A 0B 0C 0D 0E 0F",
 				_font,_fore_brush_hex,new PointF(left_pos,_offset_top-_line_height));
@@ -419,7 +411,7 @@ namespace HexControl
 					int	index = 0;
 					int offset = (selected_offset2/_size_per_line)*_size_per_line ;
 					for(index =offset;index<selected_offset2;index++){
-						s.Append(((byte)_stream[index]).ToString("X2")+" ");
+						s.Append(_stream[index].ToString("X2")+" ");
 					}
 					SizeF		size = g.MeasureString(s.ToString(),_font);
 					
@@ -429,8 +421,8 @@ namespace HexControl
 					int num=0;
 					for(;index<max;index++){
 						num++;
-						s.Append(((byte)_stream[index]).ToString("X2")+" ");
-						r.Append(((byte)_stream[index]).ToString("X2")+" ");
+						s.Append(_stream[index].ToString("X2")+" ");
+						r.Append(_stream[index].ToString("X2")+" ");
 					}
 					SizeF		size2 = g.MeasureString(s.ToString(),_font);
 					SizeF		size3 = g.MeasureString(r.ToString(),_font);
@@ -455,7 +447,7 @@ namespace HexControl
 								_line_height);
 							StringBuilder	s_line = new StringBuilder();
 							for(int j = 0;j<_size_per_line;j++){
-								s_line.Append(((byte)_stream[j+selected_offset2]).ToString("X2")+" ");
+								s_line.Append(_stream[j+selected_offset2].ToString("X2")+" ");
 							}
 							list.Add(rect2);
 							rect_list.Add(s_line);
@@ -471,8 +463,8 @@ namespace HexControl
 					StringBuilder	rs2 = new StringBuilder();
 					index = 0;
 					for(;index<selected_length2;index++){
-						s2.Append(((byte)_stream[selected_offset2+index]).ToString("X2")+" ");
-						rs2.Append(((byte)_stream[selected_offset2+index]).ToString("X2")+" ");
+						s2.Append(_stream[selected_offset2+index].ToString("X2")+" ");
+						rs2.Append(_stream[selected_offset2+index].ToString("X2")+" ");
 					}
 					SizeF		size4 = g.MeasureString(s2.ToString(),_font);
 					RectangleF	rect3 = new RectangleF(
@@ -524,22 +516,20 @@ namespace HexControl
 			for(int i = 0;i<num;i++){
 				StringBuilder s = new StringBuilder();
 				for(int j = 0;j<_size_per_line;j++){
-					s.Append(BINTOCHAR(_stream[byte_pos+j]));
+					s.Append(BinToChar(_stream[byte_pos+j]));
 				}
 				g.DrawString(s.ToString(),_font,_fore_brush_ascii,new PointF(left_pos,_offset_top+i*_line_height));
 				byte_pos+=_size_per_line;
-				s = null;
 			}
 
 			StringBuilder		ss = new StringBuilder();
 			length %= _size_per_line;
 			for(int i = 0;i<length;i++){
-				ss.Append(BINTOCHAR(_stream[byte_pos+i]));
+				ss.Append(BinToChar(_stream[byte_pos+i]));
 			}
 			if(length!=0){
 				g.DrawString(ss.ToString(),_font,_fore_brush_ascii,new PointF(left_pos,_offset_top+num*_line_height));
 			}
-			ss=null;
 
 			g.DrawString("0123456789ABCDEF",_font,_fore_brush_ascii,new PointF(left_pos,_offset_top-_line_height));
 		}
@@ -556,7 +546,7 @@ namespace HexControl
 			Native.DestroyCaret();
 		}
 		
-		private void SetCaretPosFromOffset(int offset,bool low_bit,Graphics g){
+		private void SetCaretPosFromOffset(int offset,bool low_nibble,Graphics g){
 			if((_stream == null) || offset < 0)	return;
 			//----------------------------------------
 			// get target line.
@@ -564,18 +554,16 @@ namespace HexControl
 			float line_dif = ((line_pos-_offset) / _size_per_line)*_line_height+_offset_top;
 			float x = 0;
 			StringBuilder s = new StringBuilder();
-			int num = (offset - line_pos)*2;
-			float[] prefix = new float[num];
 			for(int i=0;(i)<(offset - line_pos);i++){
-				s.Append(((byte)_stream[line_pos+i]).ToString("X2")+"_");
+				s.Append(_stream[line_pos+i].ToString("X2")+"_");
 			}
 			
-			if(low_bit){
-				s.Append(((byte)_stream[offset]).ToString("X2")[1]);
+			if(low_nibble){
+				s.Append(_stream[offset].ToString("X2")[1]);
 			}
 
-			SizeF		size4 = g.MeasureString(s.ToString(),_font);
-			x = size4.Width +_offset_left+_width_address;
+			SizeF		size = g.MeasureString(s.ToString(),_font);
+			x = size.Width +_offset_left+_width_address;
 
 			Native.DestroyCaret();
 			Native.CreateCaret(this.Handle,IntPtr.Zero,6,12);
@@ -585,18 +573,18 @@ namespace HexControl
 			_caret_x = (int)x;
 			_caret_y = (int)line_dif;
 		}
-		private int SetCaretPosFromPoint(int x,int y,ref bool low_bit,Graphics g,bool b_move_caret_pos){
+		private int SetCaretPosFromPoint(int x,int y,ref bool low_nibble,Graphics g,bool b_move_caret_pos){
 			//----------------------------------------
 			// get target line.
 			
 			int		target_line = (int)((y - _offset_top) / (_line_height));
-			float	line_dif = (float)target_line * _line_height + _offset_top;
+			float	line_dif = target_line * _line_height + _offset_top;
 
 			int		target_offset = (target_line * _size_per_line)+_offset;
 
 			float		x2 = 0;
 			int	byte_offset = target_offset;
-			low_bit = false;
+			low_nibble = false;
 			
 			//----------------------------------
 			// sequence hit judging
@@ -615,7 +603,7 @@ namespace HexControl
 				StringBuilder s = new StringBuilder();
 				int num = (Math.Min(target_offset +_size_per_line,_length) - target_offset );
 				for(int	i = 0;i<num-1;i++){ 
-					s.Append(((byte)_stream[i+target_offset]).ToString("X2")+"_");
+					s.Append(_stream[i+target_offset].ToString("X2")+"_");
 				}
 
 				SizeF		size = g.MeasureString(s.ToString(),_font);
@@ -634,7 +622,7 @@ namespace HexControl
 				string temp = "";
 				for(int	i = 0;i<num2;i++){
 					if(i%2==0){
-						temp =((byte)_stream[target_offset+i/2]).ToString("X2")+"_";
+						temp =_stream[target_offset+i/2].ToString("X2")+"_";
 						s.Append(temp[0]);
 					}
 					if(i%2==1){
@@ -649,7 +637,7 @@ namespace HexControl
 					if(x>prefix[i]){
 						 x2 = prefix[i];
 						 byte_offset = ((i+1) / 2) + target_offset;
-						 low_bit = (i % 2) == 0;
+						 low_nibble = (i % 2) == 0;
 						 break;
 					}
 				}
@@ -674,13 +662,13 @@ namespace HexControl
 		{
 			Graphics g = this.CreateGraphics();
 
-			bool LowBit = false;
+			bool low_nibble = false;
 			if(e.Button == MouseButtons.Right){
-				int offset = SetCaretPosFromPoint(e.X,e.Y,ref LowBit,g,false);
+				int offset = SetCaretPosFromPoint(e.X,e.Y,ref low_nibble,g,false);
 				if(_eventHandler != null)	_eventHandler.ClickedOffset(offset);
 			}else{
-				_caret_offset = SetCaretPosFromPoint(e.X,e.Y,ref LowBit,g,true);
-				_is_caret_low_bit = LowBit;
+				_caret_offset = SetCaretPosFromPoint(e.X,e.Y,ref low_nibble,g,true);
+				_is_caret_low_nibble = low_nibble;
 				_b_key_down_first_time	= true;	
 				_selected_length = 0;
 				_selected_offset = 0;
@@ -773,17 +761,17 @@ namespace HexControl
 				
 				int selection_field_last = _selected_offset + _selected_length - 1;
 
-				if(_is_caret_low_bit){	// low bit of 1byte
+				if(_is_caret_low_nibble){	// low nibble of the byte
 					this._stream[selection_field_last] = (byte)((_stream[selection_field_last]&0xf0) + caret_value);
-				}else{	//high bit of 1byte
+				}else{	// high nibble of the byte
 					this._stream[selection_field_last] = (byte)(caret_value * 0x10 +(_stream[selection_field_last]&0x0f));
 				}
-				if(_is_caret_low_bit && selection_field_last < _length - 1){
+				if(_is_caret_low_nibble && selection_field_last < _length - 1){
 					selection_field_last++;
 					_selected_length++;
 				}
 				
-				_is_caret_low_bit = !_is_caret_low_bit;
+				_is_caret_low_nibble = !_is_caret_low_nibble;
 				_caret_offset = selection_field_last;
 
 				this.Invalidate();
