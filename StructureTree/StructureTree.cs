@@ -55,9 +55,7 @@ namespace StructureTree
 
 				//---------------add root----------------
 				treeView.Nodes.Add(new TreeNode(xmlDoc.DocumentElement.Name));
-				TreeNode tNode = new TreeNode();
-                tNode.ImageIndex = 0;
-				tNode = treeView.Nodes[0];
+				TreeNode tNode = treeView.Nodes[0];
 				// Naming the root after the document element makes it the first part of every
 				// path.
 				tNode.Name = xmlDoc.DocumentElement.Name;
@@ -82,7 +80,6 @@ namespace StructureTree
 			System.Xml.XmlNode xNode;
 			System.Windows.Forms.TreeNode tNode;
 			System.Xml.XmlNodeList nodeList;
-			int i;
 			int n;
 
 			if(inXmlNode.Attributes["offset"]!=null)
@@ -95,10 +92,8 @@ namespace StructureTree
 
 			if(inXmlNode.HasChildNodes)
 			{
-				int mSize = 0;
 				int bOffset = offset;
 				nodeList = inXmlNode.ChildNodes;
-				i = 0;
 				for(n=0;n<=nodeList.Count-1;n++)
 				{
 					if(nodeList[n].NodeType==XmlNodeType.Element)
@@ -132,7 +127,6 @@ namespace StructureTree
 								tNode.ImageIndex = (tNode.Nodes.Count == 0) ? 2 : 0;
 								tNode.SelectedImageIndex = tNode.ImageIndex;
 								bOffset += ((FormatNode)tNode.Tag).Size;	//setup the child item pos
-								mSize += ((FormatNode)tNode.Tag).Size;
 							}
 						}
 						else
@@ -146,10 +140,8 @@ namespace StructureTree
 							tNode.ImageIndex = (tNode.Nodes.Count == 0) ? 2 : 0;
 							tNode.SelectedImageIndex = tNode.ImageIndex;
 
-							mSize += ((FormatNode)tNode.Tag).Size;	//the sum size of the child nodes
 							bOffset = ((FormatNode)tNode.Tag).Offset + ((FormatNode)tNode.Tag).Size;//setup the child item pos
 						}
-						i++;
 					}
 				}
 				
@@ -177,7 +169,6 @@ namespace StructureTree
 		// or refers to other items
 		private int CalculateValue(string str)
 		{
-			int val = 0;
 			string exp = str;
 			// Operators, parentheses and spaces only split the text into operands, except a
 			// repeated item's "(n)"; the original text with each operand replaced by its number,
@@ -212,9 +203,7 @@ namespace StructureTree
 			// do some dyncalcing
 			Queue<MathOpOrVal> OriginalQueue = Expression.InfixToPostfix(exp);
 			DynCalc.TreeNode e = Program.ToTree(OriginalQueue);
-			val = Program.Execute(e);
-
-			return val;
+			return Program.Execute(e);
 		}
 
 		private int FindPathAndReturnValue(String str)
@@ -503,5 +492,5 @@ namespace StructureTree
 
 		
 	}
+	#endregion
 }
-#endregion
